@@ -7,7 +7,7 @@ using Microsoft.MediaCenter.TV.Channels;
 using Microsoft.MediaCenter.Hosting;
 using Microsoft.MediaCenter.UI;
 using Microsoft.MediaCenter.Satellites;
-using GuideToolAddin.Proxy.TvSetupBase;
+using static GuideToolAddin.Proxy.TvSetupBase;
 
 namespace GuideToolAddin
 {
