@@ -60,6 +60,7 @@ namespace Microsoft.MediaCenter.Pvr
                 deviceGroup.Lineup = new MergedLineup();
                 deviceGroup.Lineup.Name = deviceGroup.Name;
                 deviceGroup.Lineup.DeviceGroup = deviceGroup;
+                store.Add(deviceGroup.Lineup);
                 store.Add(deviceGroup);
 
                 foreach (XmlElement element in groupElement.SelectNodes("Device"))
