@@ -36,14 +36,10 @@ namespace Microsoft.MediaCenter.Satellites
         public DvbsModulation(uint carrierFrequency, DvbsPolarization polarization, int symbolRate)
         {
             CarrierFrequency = carrierFrequency;
-            Polarization = polarization;
-            SymbolRate = symbolRate;
         }
 
         /// In MHz.
         public uint CarrierFrequency { get; private set; }
-        public DvbsPolarization Polarization { get; private set; }
-        public int SymbolRate { get; private set; }
 
         /// The locator carries the carrier frequency in kHz.
         public Locator GetLocator(LowNoiseBlock lowNoiseBlock)
