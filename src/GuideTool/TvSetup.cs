@@ -359,7 +359,7 @@ namespace GuideToolAddin
 
                         // Detach the newly added channel from the merged lineup
                         List<MergedChannel> secondaryChannels = new List<MergedChannel> ();
-                        if (mergedChannel.ReferencingSecondaryChannels != null)
+                        if (channel.ReferencingForceIncludeChannels != null)
                         {
                             foreach (MergedChannel newMergedChannel in channel.ReferencingForceIncludeChannels)
                             {
@@ -895,10 +895,10 @@ namespace GuideToolAddin
         {
             try
             {
-                XmlWriter xmlWriter = XmlWriter.Create (path);
-                MxfExporter.Export (this.m_objectStore, xmlWriter, true);
-
-                xmlWriter.Close ();
+                using (XmlWriter xmlWriter = XmlWriter.Create (path))
+                {
+                    MxfExporter.Export (this.m_objectStore, xmlWriter, true);
+                }
             }
             catch (Exception ex)
             {
@@ -1400,7 +1400,7 @@ namespace GuideToolAddin
                                 xmlWriter.WriteAttributeString("name", service.Name);
                                 xmlWriter.WriteAttributeString("sid", service.ServiceId.ToString());
                                 xmlWriter.WriteAttributeString("type", service.ServiceType.HasValue ? service.ServiceType.Value.ToString() : "");
-                                xmlWriter.WriteAttributeString("isEncrypted", !service.ServiceType.HasValue ? "" : service.IsEncrypted.Value.ToString());
+                                xmlWriter.WriteAttributeString("isEncrypted", !service.IsEncrypted.HasValue ? "" : service.IsEncrypted.Value.ToString());
                                 xmlWriter.WriteEndElement();
                             }
                             xmlWriter.WriteEndElement(); // END transponder-DvbsServices
@@ -1419,6 +1419,7 @@ namespace GuideToolAddin
                 else
                 {
                     MxfExporter.Export (this.m_objectStore, xmlWriter, true);
+                    xmlWriter.Flush ();
                 }
 
                 xml = stringWriter.ToString ();

@@ -24,6 +24,14 @@ namespace HDPVRBridgeAddin
                 {
                     WaitUntilMediaCenterExits(host);
                 }
+                else
+                {
+                    System.Diagnostics.Trace.TraceError(error);
+                }
+            }
+            else
+            {
+                mutex.Dispose();
             }
             GC.KeepAlive(mutex);
         }

@@ -22,7 +22,7 @@ namespace GuideToolAddin
         private const string RKEY_DVB_LINK_VALUE_INSTALL_PATH = "Install Path";
         private const string MC_CONFIG_PROVIDER_DLL_NAME = "MCConfigProvider.dll";
 
-        private int m_hLib;
+        private IntPtr m_hLib;
 
         private string m_lastError = string.Empty;
 
@@ -78,15 +78,15 @@ namespace GuideToolAddin
         public static extern Int32 SetDefaultRecorder(Int32 reset);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern int LoadLibrary(string sName);
+        private static extern IntPtr LoadLibrary(string sName);
 
         [DllImport("kernel32.dll")]
-        private static extern int FreeLibrary(int h);
+        private static extern int FreeLibrary(IntPtr h);
 
         private bool LoadMCConfigProviderDll()
         {
             bool bRetVal;
-            if(m_hLib != 0)
+            if(m_hLib != IntPtr.Zero)
             {
                 bRetVal = true;
             }
@@ -122,7 +122,7 @@ namespace GuideToolAddin
                     }
 
                     m_hLib = LoadLibrary(path);
-                    if (m_hLib == 0)
+                    if (m_hLib == IntPtr.Zero)
                     {
                         m_lastError = "Failed to load library file '" + path + "': 0x" + Marshal.GetLastWin32Error().ToString("X8");
                         bRetVal = false;
@@ -145,11 +145,11 @@ namespace GuideToolAddin
 
         public override void CleanupSystem()
         {
-            if (m_hLib != 0)
+            if (m_hLib != IntPtr.Zero)
             {
                 FreeLibrary(m_hLib);
             }
-            m_hLib = 0;
+            m_hLib = IntPtr.Zero;
         }
 
         public override string GetLastError()
@@ -191,12 +191,14 @@ namespace GuideToolAddin
                                 break;
                             }
                         }
+                        rKey2.Close();
                         if (sourceName.Length > 0)
                         {
                             break;
                         }
                     }
                 }
+                sources.Close();
             }
             return sourceName;
         }
@@ -431,6 +433,7 @@ namespace GuideToolAddin
                             {
                                 deviceNamesToSatellites[sk] = satName;
                             }
+                            satInfo.Close();
                         }
                     }
 
@@ -449,8 +452,10 @@ namespace GuideToolAddin
                                     string deviceStr = sourceInfo.GetSubKeyNames()[0];
                                     deviceNamesToSources[deviceStr] = sk;
                                 }
+                                sourceInfo.Close();
                             }
                         }
+                        sources.Close();
                     }
 
                     foreach (KeyValuePair<string, string> pair in deviceNamesToSatellites)
@@ -470,7 +475,9 @@ namespace GuideToolAddin
 
                         devices.Add(device);
                     }
+                    sinks.Close();
                 }
+                rootKey.Close();
             }
 
             return true;

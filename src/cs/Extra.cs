@@ -29,7 +29,14 @@ namespace GuideToolAddin
                 {
                     msgBoxThread = delegate()
                     {
-                        AddInHost.Current.MediaCenterEnvironment.Dialog(text, caption, DialogButtons.Ok, timeoutInSeconds, true);
+                        try
+                        {
+                            AddInHost.Current.MediaCenterEnvironment.Dialog(text, caption, DialogButtons.Ok, timeoutInSeconds, true);
+                        }
+                        catch (Exception ex)
+                        {
+                            m_lastError = ex.ToString();
+                        }
                     };
                 }
 

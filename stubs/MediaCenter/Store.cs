@@ -219,7 +219,7 @@ namespace Microsoft.MediaCenter.Store.MXF
     public static class MxfExporter
     {
         /// Writes every stored object as an element named after its type, its plain properties as attributes
-        /// and, when asked, the ids of the stored objects that it refers to.
+        /// and, when asked, the ids of the stored objects that it refers to. The caller flushes and closes the writer.
         public static void Export(ObjectStore store, XmlWriter writer, bool writeReferences)
         {
             writer.WriteStartElement("MXF");
@@ -242,7 +242,6 @@ namespace Microsoft.MediaCenter.Store.MXF
                 writer.WriteEndElement();
             }
             writer.WriteEndElement();
-            writer.Flush();
         }
     }
 }

@@ -5,6 +5,8 @@ namespace HDPVRBridgeAddin.Tests
     using System.Linq;
     using System.Xml.Linq;
     using GuideToolAddin.Proxy;
+    using Microsoft.MediaCenter.Pvr;
+    using Microsoft.MediaCenter.Satellites;
     using Xunit;
     using static GuideToolAddin.Proxy.TvSetupBase;
 
@@ -247,7 +249,13 @@ namespace HDPVRBridgeAddin.Tests
         [Fact]
         public void ExportMxfWritesTvSetupOrWholeStore()
         {
+            DvbsTransponder transponder = new DvbsTransponder(new DvbsModulation(12500, DvbsPolarization.Vertical, 27500), 1, 1, 1);
+            new DvbsSatellites(Util.DefaultObjectStore).First().Transponders.Add(transponder);
+            transponder.Services.Add(new DvbsService("NO FLAG", 9, DvbsServiceType.Tv, false) { IsEncrypted = null });
+
             XElement mxf = TvSetupExport().Root;
+            XElement service = mxf.Descendants("DvbsService").Single(element => (string)element.Attribute("name") == "NO FLAG");
+            Assert.Equal(("Tv", ""), ((string)service.Attribute("type"), (string)service.Attribute("isEncrypted")));
             Assert.Equal("de", (string)mxf.Element("Regions").Element("Region").Attribute("country"));
             Assert.Equal("True", (string)mxf.Element("DeviceGroups").Element("DeviceGroup").Attribute("isEnabled"));
             Assert.Equal(3, mxf.Element("Devices").Elements("Device").Count());
