@@ -49,7 +49,7 @@ namespace GuideToolAddin
         {
             try
             {
-                Device device = GetStoredObject<Device> ((long)tunerId);
+                Device device = GetStoredObject<Device> (tunerId);
                 if (device == null)
                 {
                     m_lastError = "Device id " + tunerId.ToString("X") + " was not found in database";
@@ -307,7 +307,7 @@ namespace GuideToolAddin
                     lineup.NotifyChannelRemoved (channel);
                 }
 
-                mergedChannel = GetMergedChannel ((long)channel.Id, true);
+                mergedChannel = GetMergedChannel (channel.Id, true);
 
                 mergedLineup = GetMasterLineup ();
 
@@ -353,7 +353,7 @@ namespace GuideToolAddin
                         mergedChannel.Update ();
 
                         // Detach everything on the merged channel
-                        UncombineGuideChannel ((long) mergedChannel.Id);
+                        UncombineGuideChannel (mergedChannel.Id);
 
                         mergedChannel.Refresh (true);
 
@@ -389,7 +389,7 @@ namespace GuideToolAddin
                 lineup.NotifyChannelUpdated (channel);
                 lineup.RaiseLineupUpdatedEvent ();
 
-                retval = GetMergedChannel ((long)channel.Id, false);
+                retval = GetMergedChannel (channel.Id, false);
                 guideChannelId = retval.Id;
             }
             catch (Exception ex)
@@ -579,7 +579,7 @@ namespace GuideToolAddin
 
                     mergedChannel.Refresh (true);
 
-                    if (! UncombineGuideChannel ((long) mergedChannel.Id))
+                    if (! UncombineGuideChannel (mergedChannel.Id))
                     {
                         return false;
                     }
@@ -677,7 +677,7 @@ namespace GuideToolAddin
                     return false;
                 }
 
-                if (! DeleteChannel ((long) physicalChannel.Id, "Requested by user"))
+                if (! DeleteChannel (physicalChannel.Id, "Requested by user"))
                 {
                     return false;
                 }
@@ -804,7 +804,7 @@ namespace GuideToolAddin
             {
                 if (! mergedChannel.IsChannelPresent (subChannel))
                 {
-                    m_lastError = "Channel '" + ((long) subChannel.Id).ToString ("X") + " 'is not a sub-channel of channel '" + ((long) mergedChannel.Id).ToString ("X") + "'";
+                    m_lastError = "Channel '" + subChannel.Id.ToString ("X") + " 'is not a sub-channel of channel '" + mergedChannel.Id.ToString ("X") + "'";
                     return false;
                 }
 
@@ -823,7 +823,7 @@ namespace GuideToolAddin
 
                 if (! bFound)
                 {
-                    m_lastError = "Channel '" + ((long) subChannel.Id).ToString ("X") + "' is not in the included channel list of channel '" + ((long) mergedChannel.Id).ToString ("X") + "'";
+                    m_lastError = "Channel '" + subChannel.Id.ToString ("X") + "' is not in the included channel list of channel '" + mergedChannel.Id.ToString ("X") + "'";
                     WriteLog (m_lastError);
                     return false;
                 }
@@ -845,9 +845,9 @@ namespace GuideToolAddin
                     mergedChannel.RemoveSecondaryChannel (subChannel);
                 }
 
-                if (noSplit && GetMergedChannel ((long) subChannel.Id, false) != null)
+                if (noSplit && GetMergedChannel (subChannel.Id, false) != null)
                 {
-                    MergedChannel extractedMergedChannel = GetMergedChannel ((long) subChannel.Id, false);
+                    MergedChannel extractedMergedChannel = GetMergedChannel (subChannel.Id, false);
                     extractedMergedChannel.UniqueId = subChannel.Id;
                     extractedMergedChannel.UserBlockedState = UserBlockedState.DefaultVisible;
                     if (extractedMergedChannel.ChannelType == ChannelType.TraditionalOnly)
@@ -927,8 +927,8 @@ namespace GuideToolAddin
                     foreach (Region region in new Regions(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("Region");
-                        xmlWriter.WriteAttributeString("id", ((long) region.Id).ToString("X"));
-                        if (region.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) region.Provider.Id).ToString("X"));
+                        xmlWriter.WriteAttributeString("id", region.Id.ToString("X"));
+                        if (region.Provider != null) xmlWriter.WriteAttributeString("provider", region.Provider.Id.ToString("X"));
                         xmlWriter.WriteAttributeString("country", region.Country);
                         xmlWriter.WriteAttributeString("language", region.Language);
                         xmlWriter.WriteAttributeString("regionCode", region.RegionCode);
@@ -936,7 +936,7 @@ namespace GuideToolAddin
                         foreach (Lineup lineup in region.Lineups)
                         {
                             xmlWriter.WriteStartElement("Lineup");
-                            xmlWriter.WriteAttributeString("idref", ((long) lineup.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("idref", lineup.Id.ToString ("X"));
                             xmlWriter.WriteAttributeString("info", lineup.Name);
                             xmlWriter.WriteEndElement();
                         }
@@ -951,8 +951,8 @@ namespace GuideToolAddin
                     foreach (Microsoft.MediaCenter.Store.Provider provider in new Providers(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("Provider");
-                        xmlWriter.WriteAttributeString("id", ((long) provider.Id).ToString("X"));
-                        if (provider.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) provider.Provider.Id).ToString("X"));
+                        xmlWriter.WriteAttributeString("id", provider.Id.ToString("X"));
+                        if (provider.Provider != null) xmlWriter.WriteAttributeString("provider", provider.Provider.Id.ToString("X"));
                         xmlWriter.WriteAttributeString("name", provider.Name);
                         xmlWriter.WriteAttributeString("displayName", provider.DisplayName);
                         xmlWriter.WriteAttributeString("copyright", provider.Copyright);
@@ -967,9 +967,9 @@ namespace GuideToolAddin
                     foreach (DeviceGroup deviceGroup in new DeviceGroups(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("DeviceGroup");
-                        xmlWriter.WriteAttributeString("id", ((long) deviceGroup.Id).ToString("X"));
-                        if (deviceGroup.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) deviceGroup.Provider.Id).ToString("X"));
-                        if (deviceGroup.Lineup != null) xmlWriter.WriteAttributeString ("lineup", ((long) deviceGroup.Lineup.Id).ToString ("X"));
+                        xmlWriter.WriteAttributeString("id", deviceGroup.Id.ToString("X"));
+                        if (deviceGroup.Provider != null) xmlWriter.WriteAttributeString("provider", deviceGroup.Provider.Id.ToString("X"));
+                        if (deviceGroup.Lineup != null) xmlWriter.WriteAttributeString ("lineup", deviceGroup.Lineup.Id.ToString ("X"));
                         xmlWriter.WriteAttributeString("name", deviceGroup.Name);
                         xmlWriter.WriteAttributeString("rank", deviceGroup.Rank.ToString());
                         xmlWriter.WriteAttributeString("permitAnyDeviceType", deviceGroup.PermitAnyDeviceType.ToString());
@@ -979,7 +979,7 @@ namespace GuideToolAddin
                         foreach (DeviceType deviceType in deviceGroup.ExclusiveDeviceTypes)
                         {
                             xmlWriter.WriteStartElement("DeviceType");
-                            xmlWriter.WriteAttributeString("idref", ((long) deviceType.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("idref", deviceType.Id.ToString ("X"));
                             xmlWriter.WriteAttributeString("info", deviceType.Name);
                             xmlWriter.WriteEndElement();
                         }
@@ -989,7 +989,7 @@ namespace GuideToolAddin
                         foreach (DeviceType deviceType in deviceGroup.PermittedDeviceTypes)
                         {
                             xmlWriter.WriteStartElement("DeviceType");
-                            xmlWriter.WriteAttributeString("idref", ((long) deviceType.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", deviceType.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", deviceType.Name);
                             xmlWriter.WriteEndElement();
                         }
@@ -999,7 +999,7 @@ namespace GuideToolAddin
                         foreach (DeviceType deviceType in deviceGroup.ExcludedDeviceTypes)
                         {
                             xmlWriter.WriteStartElement("DeviceType");
-                            xmlWriter.WriteAttributeString("idref", ((long) deviceType.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", deviceType.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", deviceType.Name);
                             xmlWriter.WriteEndElement();
                         }
@@ -1009,7 +1009,7 @@ namespace GuideToolAddin
                         foreach (Device device in deviceGroup.Devices)
                         {
                             xmlWriter.WriteStartElement("Device");
-                            xmlWriter.WriteAttributeString("idref", ((long) device.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("idref", device.Id.ToString ("X"));
                             xmlWriter.WriteAttributeString("info", device.Name);
                             xmlWriter.WriteEndElement();
                         }
@@ -1025,11 +1025,11 @@ namespace GuideToolAddin
                     foreach (Device device in new Devices(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("Device");
-                        xmlWriter.WriteAttributeString("id", ((long) device.Id).ToString("X"));
-                        if (device.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) device.Provider.Id).ToString("X"));
+                        xmlWriter.WriteAttributeString("id", device.Id.ToString("X"));
+                        if (device.Provider != null) xmlWriter.WriteAttributeString("provider", device.Provider.Id.ToString("X"));
                         xmlWriter.WriteAttributeString("deviceType", device.DeviceType.ToString());
-                        if (device.ScanDeviceConfig != null) xmlWriter.WriteAttributeString("scanDeviceConfig", ((long) device.ScanDeviceConfig.Id).ToString ("X"));
-                        if (device.ScannedLineup != null) xmlWriter.WriteAttributeString ("ScannedLineup", ((long) device.ScannedLineup.Id).ToString ("X"));
+                        if (device.ScanDeviceConfig != null) xmlWriter.WriteAttributeString("scanDeviceConfig", device.ScanDeviceConfig.Id.ToString ("X"));
+                        if (device.ScannedLineup != null) xmlWriter.WriteAttributeString ("ScannedLineup", device.ScannedLineup.Id.ToString ("X"));
                         xmlWriter.WriteAttributeString("countryCode", device.CountryCode);
                         xmlWriter.WriteAttributeString("name", device.Name);
                         xmlWriter.WriteAttributeString("preferredOrder", device.PreferredOrder.ToString());
@@ -1041,7 +1041,7 @@ namespace GuideToolAddin
                         foreach (Lineup lineup in device.WmisLineups)
                         {
                             xmlWriter.WriteStartElement("Lineup");
-                            xmlWriter.WriteAttributeString("idref", ((long) lineup.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("idref", lineup.Id.ToString ("X"));
                             xmlWriter.WriteAttributeString("info", lineup.Name);
                             xmlWriter.WriteEndElement();
                         }
@@ -1051,7 +1051,7 @@ namespace GuideToolAddin
                         foreach (LowNoiseBlock block in device.LowNoiseBlocks)
                         {
                             xmlWriter.WriteStartElement("LowNoiseBlock");
-                            xmlWriter.WriteAttributeString("idref", ((long) block.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("idref", block.Id.ToString ("X"));
                             xmlWriter.WriteEndElement();
                         }
                         xmlWriter.WriteEndElement(); // END lowNoiseBlocks
@@ -1065,21 +1065,21 @@ namespace GuideToolAddin
                     foreach (Lineup lineup in new Lineups(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("Lineup");
-                        xmlWriter.WriteAttributeString("id", ((long) lineup.Id).ToString ("X"));
-                        if (lineup.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) lineup.Provider.Id).ToString ("X"));
-                        if (lineup.PrimaryProvider != null) xmlWriter.WriteAttributeString("primaryProvider", ((long) lineup.PrimaryProvider.Id).ToString ("X"));
-                        if (lineup.SecondaryProvider != null) xmlWriter.WriteAttributeString("secondaryProvider", ((long) lineup.SecondaryProvider.Id).ToString ("X"));
+                        xmlWriter.WriteAttributeString("id", lineup.Id.ToString ("X"));
+                        if (lineup.Provider != null) xmlWriter.WriteAttributeString("provider", lineup.Provider.Id.ToString ("X"));
+                        if (lineup.PrimaryProvider != null) xmlWriter.WriteAttributeString("primaryProvider", lineup.PrimaryProvider.Id.ToString ("X"));
+                        if (lineup.SecondaryProvider != null) xmlWriter.WriteAttributeString("secondaryProvider", lineup.SecondaryProvider.Id.ToString ("X"));
                         xmlWriter.WriteAttributeString("name", lineup.Name);
                         xmlWriter.WriteAttributeString("language", lineup.Language);
                         xmlWriter.WriteAttributeString("state", lineup.State.ToString ());
                         xmlWriter.WriteAttributeString("types", lineup.LineupTypes);
-                        if (lineup.DeviceGroup != null) xmlWriter.WriteAttributeString ("deviceGroup", ((long) lineup.DeviceGroup.Id).ToString ("X"));
+                        if (lineup.DeviceGroup != null) xmlWriter.WriteAttributeString ("deviceGroup", lineup.DeviceGroup.Id.ToString ("X"));
 
                         xmlWriter.WriteStartElement("Channels"); // START lineup-Channels
                         foreach (Microsoft.MediaCenter.Guide.Channel channel in lineup.GetChannels ())
                         {
                             xmlWriter.WriteStartElement("Channel");
-                            xmlWriter.WriteAttributeString("idref", ((long) channel.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", channel.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", GetChannelDescription(channel));
                             xmlWriter.WriteEndElement();
                         }
@@ -1089,7 +1089,7 @@ namespace GuideToolAddin
                         foreach (FavoriteLineup favoriteLineup in lineup.FavoriteLineups)
                         {
                             xmlWriter.WriteStartElement("FavoriteLineup");
-                            xmlWriter.WriteAttributeString("idref", ((long) favoriteLineup.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", favoriteLineup.Id.ToString("X"));
                             xmlWriter.WriteEndElement();
                         }
                         xmlWriter.WriteEndElement(); // END lineup-FavoriteLineups
@@ -1104,16 +1104,16 @@ namespace GuideToolAddin
                     foreach (MergedLineup mergedLineup in new MergedLineups(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("MergedLineup");
-                        xmlWriter.WriteAttributeString("id", ((long) mergedLineup.Id).ToString("X"));
-                        if (mergedLineup.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) mergedLineup.Provider.Id).ToString("X"));
-                        if (mergedLineup.LineupMergeRule != null) xmlWriter.WriteAttributeString("lineupMergeRule", ((long) mergedLineup.LineupMergeRule.Id).ToString("X"));
-                        if (mergedLineup.PrimaryProvider != null) xmlWriter.WriteAttributeString("primaryProvider", ((long) mergedLineup.PrimaryProvider.Id).ToString ("X"));
-                        if ((object) mergedLineup.SecondaryProvider != null) xmlWriter.WriteAttributeString("secondaryProvider", ((long) mergedLineup.SecondaryProvider.Id).ToString ("X"));
+                        xmlWriter.WriteAttributeString("id", mergedLineup.Id.ToString("X"));
+                        if (mergedLineup.Provider != null) xmlWriter.WriteAttributeString("provider", mergedLineup.Provider.Id.ToString("X"));
+                        if (mergedLineup.LineupMergeRule != null) xmlWriter.WriteAttributeString("lineupMergeRule", mergedLineup.LineupMergeRule.Id.ToString("X"));
+                        if (mergedLineup.PrimaryProvider != null) xmlWriter.WriteAttributeString("primaryProvider", mergedLineup.PrimaryProvider.Id.ToString ("X"));
+                        if (mergedLineup.SecondaryProvider != null) xmlWriter.WriteAttributeString("secondaryProvider", mergedLineup.SecondaryProvider.Id.ToString ("X"));
                         xmlWriter.WriteAttributeString("name", mergedLineup.Name);
                         xmlWriter.WriteAttributeString("language", mergedLineup.Language);
                         xmlWriter.WriteAttributeString("state", mergedLineup.State.ToString ());
                         xmlWriter.WriteAttributeString("types", mergedLineup.LineupTypes);
-                        if (mergedLineup.DeviceGroup != null) xmlWriter.WriteAttributeString("deviceGroup", ((long) mergedLineup.DeviceGroup.Id).ToString ("X"));
+                        if (mergedLineup.DeviceGroup != null) xmlWriter.WriteAttributeString("deviceGroup", mergedLineup.DeviceGroup.Id.ToString ("X"));
 
                         xmlWriter.WriteStartElement("primaryLineups"); // START primaryLineup-PrimaryLineups
                         if (mergedLineup.PrimaryLineups != null)
@@ -1121,7 +1121,7 @@ namespace GuideToolAddin
                             foreach (Microsoft.MediaCenter.Guide.Lineup primaryLineup in mergedLineup.PrimaryLineups)
                             {
                                 xmlWriter.WriteStartElement("Lineup");
-                                xmlWriter.WriteAttributeString("idref", ((long) primaryLineup.Id).ToString("X"));
+                                xmlWriter.WriteAttributeString("idref", primaryLineup.Id.ToString("X"));
                                 xmlWriter.WriteAttributeString("info", primaryLineup.Name);
                                 xmlWriter.WriteEndElement();
                             }
@@ -1134,7 +1134,7 @@ namespace GuideToolAddin
                             foreach (Microsoft.MediaCenter.Guide.Lineup secondaryLineup in mergedLineup.SecondaryLineups)
                             {
                                 xmlWriter.WriteStartElement("Lineup");
-                                xmlWriter.WriteAttributeString("idref", ((long) secondaryLineup.Id).ToString("X"));
+                                xmlWriter.WriteAttributeString("idref", secondaryLineup.Id.ToString("X"));
                                 xmlWriter.WriteAttributeString("info", secondaryLineup.Name);
                                 xmlWriter.WriteEndElement();
                             }
@@ -1145,7 +1145,7 @@ namespace GuideToolAddin
                         foreach (Microsoft.MediaCenter.Guide.Channel channel in mergedLineup.GetChannels ())
                         {
                             xmlWriter.WriteStartElement("MergedChannel");
-                            xmlWriter.WriteAttributeString("idref", ((long) channel.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", channel.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", GetChannelDescription(channel));
                             xmlWriter.WriteEndElement();
                         }
@@ -1155,7 +1155,7 @@ namespace GuideToolAddin
                         foreach (FavoriteLineup favoriteLineup in mergedLineup.FavoriteLineups)
                         {
                             xmlWriter.WriteStartElement("FavoriteLineup");
-                            xmlWriter.WriteAttributeString("idref", ((long) favoriteLineup.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", favoriteLineup.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", favoriteLineup.Name);
                             xmlWriter.WriteEndElement();
                         }
@@ -1171,10 +1171,10 @@ namespace GuideToolAddin
                     foreach (Microsoft.MediaCenter.Guide.Channel channel in new Microsoft.MediaCenter.Guide.Channels(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("Channel");
-                        xmlWriter.WriteAttributeString("id", ((long) channel.Id).ToString("X"));
-                        if (channel.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) channel.Provider.Id).ToString ("X"));
-                        if (channel.Lineup != null) xmlWriter.WriteAttributeString("lineup", ((long) channel.Lineup.Id).ToString ("X"));
-                        if (channel.Service != null) xmlWriter.WriteAttributeString("service", ((long) channel.Service.Id).ToString("X"));
+                        xmlWriter.WriteAttributeString("id", channel.Id.ToString("X"));
+                        if (channel.Provider != null) xmlWriter.WriteAttributeString("provider", channel.Provider.Id.ToString ("X"));
+                        if (channel.Lineup != null) xmlWriter.WriteAttributeString("lineup", channel.Lineup.Id.ToString ("X"));
+                        if (channel.Service != null) xmlWriter.WriteAttributeString("service", channel.Service.Id.ToString("X"));
                         if (channel.UIds != null && channel.UIds.First != null) xmlWriter.WriteAttributeString("uid", channel.UIds.First.IdValue);
                         xmlWriter.WriteAttributeString("callSign", channel.CallSign);
                         xmlWriter.WriteAttributeString("callSignHash", channel.CallSignHash);
@@ -1199,8 +1199,8 @@ namespace GuideToolAddin
                         foreach (TuningInfo tuningInfo in channel.TuningInfos)
                         {
                             xmlWriter.WriteStartElement("TuningInfo");
-                            xmlWriter.WriteAttributeString("idref", ((long) tuningInfo.Id).ToString("X"));
-                            if (tuningInfo.Device != null) xmlWriter.WriteAttributeString("deviceId", ((long) tuningInfo.Device.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("idref", tuningInfo.Id.ToString("X"));
+                            if (tuningInfo.Device != null) xmlWriter.WriteAttributeString("deviceId", tuningInfo.Device.Id.ToString ("X"));
                             if (tuningInfo is DvbTuningInfo)
                             {
                                 xmlWriter.WriteAttributeString("frequency", ((DvbTuningInfo) tuningInfo).Frequency.ToString());
@@ -1219,7 +1219,7 @@ namespace GuideToolAddin
                             foreach (MergedChannel referencingPrimaryChannel in channel.ReferencingPrimaryChannels)
                             {
                                 xmlWriter.WriteStartElement("MergedChannel");
-                                xmlWriter.WriteAttributeString("idref", ((long) referencingPrimaryChannel.Id).ToString("X"));
+                                xmlWriter.WriteAttributeString("idref", referencingPrimaryChannel.Id.ToString("X"));
                                 xmlWriter.WriteAttributeString("info", GetChannelDescription(referencingPrimaryChannel));
                                 xmlWriter.WriteEndElement();
                             }
@@ -1232,7 +1232,7 @@ namespace GuideToolAddin
                             foreach (MergedChannel referencingSecondaryChannel in channel.ReferencingSecondaryChannels)
                             {
                                 xmlWriter.WriteStartElement("MergedChannel");
-                                xmlWriter.WriteAttributeString("idref", ((long) referencingSecondaryChannel.Id).ToString("X"));
+                                xmlWriter.WriteAttributeString("idref", referencingSecondaryChannel.Id.ToString("X"));
                                 xmlWriter.WriteAttributeString("info", GetChannelDescription(referencingSecondaryChannel));
                                 xmlWriter.WriteEndElement();
                             }
@@ -1245,7 +1245,7 @@ namespace GuideToolAddin
                             foreach (MergedChannel referencingForceIncludeChannel in channel.ReferencingForceIncludeChannels)
                             {
                                 xmlWriter.WriteStartElement("MergedChannel");
-                                xmlWriter.WriteAttributeString("idref", ((long) referencingForceIncludeChannel.Id).ToString("X"));
+                                xmlWriter.WriteAttributeString("idref", referencingForceIncludeChannel.Id.ToString("X"));
                                 xmlWriter.WriteAttributeString("info", GetChannelDescription(referencingForceIncludeChannel));
                                 xmlWriter.WriteEndElement();
                             }
@@ -1258,7 +1258,7 @@ namespace GuideToolAddin
                             foreach (MergedChannel referencingForceExcludeChannel in channel.ReferencingForceExcludeChannels)
                             {
                                 xmlWriter.WriteStartElement("MergedChannel");
-                                xmlWriter.WriteAttributeString("idref", ((long) referencingForceExcludeChannel.Id).ToString("X"));
+                                xmlWriter.WriteAttributeString("idref", referencingForceExcludeChannel.Id.ToString("X"));
                                 xmlWriter.WriteAttributeString("info", GetChannelDescription(referencingForceExcludeChannel));
                                 xmlWriter.WriteEndElement();
                             }
@@ -1275,11 +1275,11 @@ namespace GuideToolAddin
                     foreach (MergedChannel mergedChannel in new MergedChannels(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("MergedChannel");
-                        xmlWriter.WriteAttributeString("id", ((long) mergedChannel.Id).ToString("X"));
-                        if (mergedChannel.Lineup != null) xmlWriter.WriteAttributeString("lineup", ((long) mergedChannel.Lineup.Id).ToString ("X"));
-                        if (mergedChannel.PrimaryChannel != null) xmlWriter.WriteAttributeString("primaryChannel", ((long) mergedChannel.PrimaryChannel.Id).ToString ("X"));
-                        if (mergedChannel.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) mergedChannel.Provider.Id).ToString ("X"));
-                        if (mergedChannel.Service != null) xmlWriter.WriteAttributeString("service", ((long) mergedChannel.Service.Id).ToString ("X"));
+                        xmlWriter.WriteAttributeString("id", mergedChannel.Id.ToString("X"));
+                        if (mergedChannel.Lineup != null) xmlWriter.WriteAttributeString("lineup", mergedChannel.Lineup.Id.ToString ("X"));
+                        if (mergedChannel.PrimaryChannel != null) xmlWriter.WriteAttributeString("primaryChannel", mergedChannel.PrimaryChannel.Id.ToString ("X"));
+                        if (mergedChannel.Provider != null) xmlWriter.WriteAttributeString("provider", mergedChannel.Provider.Id.ToString ("X"));
+                        if (mergedChannel.Service != null) xmlWriter.WriteAttributeString("service", mergedChannel.Service.Id.ToString ("X"));
                         xmlWriter.WriteAttributeString("callSign", mergedChannel.CallSign);
                         xmlWriter.WriteAttributeString("callSignHash", mergedChannel.CallSignHash);
                         xmlWriter.WriteAttributeString("matchName", mergedChannel.MatchName);
@@ -1303,8 +1303,8 @@ namespace GuideToolAddin
                         foreach (TuningInfo tuningInfo in mergedChannel.TuningInfos)
                         {
                             xmlWriter.WriteStartElement("TuningInfo");
-                            xmlWriter.WriteAttributeString("idref", ((long) tuningInfo.Id).ToString("X"));
-                            if (tuningInfo.Device != null) xmlWriter.WriteAttributeString("deviceId", ((long) tuningInfo.Device.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("idref", tuningInfo.Id.ToString("X"));
+                            if (tuningInfo.Device != null) xmlWriter.WriteAttributeString("deviceId", tuningInfo.Device.Id.ToString ("X"));
                             if (tuningInfo is DvbTuningInfo)
                             {
                                 xmlWriter.WriteAttributeString("frequency", ((DvbTuningInfo) tuningInfo).Frequency.ToString());
@@ -1321,7 +1321,7 @@ namespace GuideToolAddin
                         foreach (Microsoft.MediaCenter.Guide.Channel channel in mergedChannel.SecondaryChannels)
                         {
                             xmlWriter.WriteStartElement("Channel");
-                            xmlWriter.WriteAttributeString("idref", ((long) channel.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", channel.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", GetChannelDescription(channel));
                             xmlWriter.WriteEndElement();
                         }
@@ -1331,7 +1331,7 @@ namespace GuideToolAddin
                         foreach (Microsoft.MediaCenter.Guide.Channel channel in mergedChannel.ForceIncludeChannels)
                         {
                             xmlWriter.WriteStartElement("Channel");
-                            xmlWriter.WriteAttributeString("idref", ((long) channel.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", channel.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", GetChannelDescription(channel));
                             xmlWriter.WriteEndElement();
                         }
@@ -1341,7 +1341,7 @@ namespace GuideToolAddin
                         foreach (Microsoft.MediaCenter.Guide.Channel channel in mergedChannel.ForceExcludeChannels)
                         {
                             xmlWriter.WriteStartElement("Channel");
-                            xmlWriter.WriteAttributeString("idref", ((long) channel.Id).ToString("X"));
+                            xmlWriter.WriteAttributeString("idref", channel.Id.ToString("X"));
                             xmlWriter.WriteAttributeString("info", GetChannelDescription(channel));
                             xmlWriter.WriteEndElement();
                         }
@@ -1356,8 +1356,8 @@ namespace GuideToolAddin
                     foreach (Service service in new Services(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("Service");
-                        xmlWriter.WriteAttributeString("id", ((long) service.Id).ToString("X"));
-                        if (service.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) service.Provider.Id).ToString ("X"));
+                        xmlWriter.WriteAttributeString("id", service.Id.ToString("X"));
+                        if (service.Provider != null) xmlWriter.WriteAttributeString("provider", service.Provider.Id.ToString ("X"));
                         xmlWriter.WriteAttributeString("name", service.Name);
                         xmlWriter.WriteAttributeString("callSign", service.CallSign);
                         xmlWriter.WriteAttributeString("isPayPerView", service.IsPayPerView.ToString());
@@ -1374,8 +1374,8 @@ namespace GuideToolAddin
                     foreach (DvbsSatellite satellite in new DvbsSatellites(this.m_objectStore))
                     {
                         xmlWriter.WriteStartElement("Satellite");
-                        xmlWriter.WriteAttributeString("id", ((long) satellite.Id).ToString("X"));
-                        if (satellite.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) satellite.Provider.Id).ToString ("X"));
+                        xmlWriter.WriteAttributeString("id", satellite.Id.ToString("X"));
+                        if (satellite.Provider != null) xmlWriter.WriteAttributeString("provider", satellite.Provider.Id.ToString ("X"));
                         xmlWriter.WriteAttributeString("name", satellite.Name);
                         xmlWriter.WriteAttributeString("positionEast", satellite.PositionEast.ToString());
                         xmlWriter.WriteAttributeString("excluded", satellite.Exclude.ToString ());
@@ -1384,8 +1384,8 @@ namespace GuideToolAddin
                         foreach (DvbsTransponder transponder in satellite.Transponders)
                         {
                             xmlWriter.WriteStartElement("Transponder");
-                            xmlWriter.WriteAttributeString("id", ((long) transponder.Id).ToString("X"));
-                            if (transponder.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) transponder.Provider.Id).ToString ("X"));
+                            xmlWriter.WriteAttributeString("id", transponder.Id.ToString("X"));
+                            if (transponder.Provider != null) xmlWriter.WriteAttributeString("provider", transponder.Provider.Id.ToString ("X"));
                             xmlWriter.WriteAttributeString("frequency", transponder.Modulation.CarrierFrequency.ToString());
                             xmlWriter.WriteAttributeString("tsid", transponder.TransportStreamId.HasValue ? transponder.TransportStreamId.ToString() : "");
                             xmlWriter.WriteAttributeString("nid", transponder.NetworkId.HasValue ? transponder.NetworkId.ToString() : "");
@@ -1395,8 +1395,8 @@ namespace GuideToolAddin
                             foreach (DvbsService service in transponder.Services)
                             {
                                 xmlWriter.WriteStartElement("DvbsService");
-                                xmlWriter.WriteAttributeString("id", ((long) service.Id).ToString("X"));
-                                if (service.Provider != null) xmlWriter.WriteAttributeString("provider", ((long) service.Provider.Id).ToString ("X"));
+                                xmlWriter.WriteAttributeString("id", service.Id.ToString("X"));
+                                if (service.Provider != null) xmlWriter.WriteAttributeString("provider", service.Provider.Id.ToString ("X"));
                                 xmlWriter.WriteAttributeString("name", service.Name);
                                 xmlWriter.WriteAttributeString("sid", service.ServiceId.ToString());
                                 xmlWriter.WriteAttributeString("type", service.ServiceType.HasValue ? service.ServiceType.Value.ToString() : "");
@@ -1455,7 +1455,7 @@ namespace GuideToolAddin
                         if (tuningInfo is DvbTuningInfo)
                         {
                             DvbTuningInfo dvbTuningInfo = (DvbTuningInfo) tuningInfo;
-                            if (dvbTuningInfo.Device.Id == deviceId && dvbTuningInfo.Frequency == (long) frequency)
+                            if (dvbTuningInfo.Device.Id == deviceId && dvbTuningInfo.Frequency == frequency)
                             {
                                 channelId = testChannel.Id;
                                 bFound = true;
@@ -2202,7 +2202,7 @@ namespace GuideToolAddin
         {
             using (MemoryStream memoryStream = new MemoryStream ())
             {
-                new BinaryFormatter ().Serialize ((Stream) memoryStream, tuneRequest);
+                new BinaryFormatter ().Serialize (memoryStream, tuneRequest);
                 return memoryStream.ToArray ();
             }
         }
