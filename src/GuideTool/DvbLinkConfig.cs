@@ -159,7 +159,7 @@ namespace GuideToolAddin
 
         private string GetSourceName(string deviceName)
         {
-            RegistryKey sources, rKey2;
+            RegistryKey sources, sourceSinks;
             string key;
             string sourceName = string.Empty;
 
@@ -175,15 +175,15 @@ namespace GuideToolAddin
                 foreach (string sd in sources.GetSubKeyNames())
                 {
                     key = @"\Sources\" + sd + @"\Sinks";
-                    rKey2 = Registry.LocalMachine.OpenSubKey(RKEY_DVB_LINK_X64_PATH_ONLY + key, false);
-                    if (rKey2 == null)
+                    sourceSinks = Registry.LocalMachine.OpenSubKey(RKEY_DVB_LINK_X64_PATH_ONLY + key, false);
+                    if (sourceSinks == null)
                     {
-                        rKey2 = Registry.LocalMachine.OpenSubKey(RKEY_DVB_LINK_X86_PATH_ONLY + key, false);
+                        sourceSinks = Registry.LocalMachine.OpenSubKey(RKEY_DVB_LINK_X86_PATH_ONLY + key, false);
                     }
 
-                    if (rKey2 != null)
+                    if (sourceSinks != null)
                     {
-                        foreach (string sk in rKey2.GetSubKeyNames())
+                        foreach (string sk in sourceSinks.GetSubKeyNames())
                         {
                             if (sk.Equals(deviceName))
                             {
@@ -191,7 +191,7 @@ namespace GuideToolAddin
                                 break;
                             }
                         }
-                        rKey2.Close();
+                        sourceSinks.Close();
                         if (sourceName.Length > 0)
                         {
                             break;
@@ -494,21 +494,21 @@ namespace GuideToolAddin
             {
                 Byte[] bytes = new Byte[size];
 
-                Int32 dummy = GetChannelConfiguration(bytes, ref size);
-                if (dummy < 0)
+                Int32 result = GetChannelConfiguration(bytes, ref size);
+                if (result < 0)
                 {
                     bytes = new Byte[size];
-                    dummy = GetChannelConfiguration(bytes, ref size);
+                    result = GetChannelConfiguration(bytes, ref size);
                 }
 
-                if (dummy <= 0)
+                if (result <= 0)
                 {
                     errorMsg = "DVBLink server is not running";
                     bRetVal = false;
                     goto RetPoint;
                 }
 
-                string path = Encoding.UTF8.GetString(bytes);
+                string channelConfiguration = Encoding.UTF8.GetString(bytes);
 
             }
             catch (Exception ex)

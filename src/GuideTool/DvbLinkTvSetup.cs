@@ -309,11 +309,11 @@ namespace GuideToolAddin
             return bRetVal;
         }
 
-        private bool IsChannelAppearingInGuideMultipleTimes(long channelId, out bool bAppearsMulitpleTimesInGuide)
+        private bool IsChannelAppearingInGuideMultipleTimes(long channelId, out bool bAppearsMultipleTimesInGuide)
         {
             bool bRetVal = false;
 
-            bAppearsMulitpleTimesInGuide = false;
+            bAppearsMultipleTimesInGuide = false;
 
             try
             {
@@ -344,7 +344,7 @@ namespace GuideToolAddin
                     }
                 }
 
-                bAppearsMulitpleTimesInGuide = (count > 1);
+                bAppearsMultipleTimesInGuide = (count > 1);
             }
             catch (Exception ex)
             {

@@ -1515,11 +1515,11 @@ namespace GuideToolAddin
             try
             {
                 deviceGroups = new DeviceGroups(this.m_objectStore);
-                foreach (DeviceGroup testDevieGroup in deviceGroups)
+                foreach (DeviceGroup testDeviceGroup in deviceGroups)
                 {
-                    if (testDevieGroup.IsEnabled)
+                    if (testDeviceGroup.IsEnabled)
                     {
-                        deviceGroup = testDevieGroup;
+                        deviceGroup = testDeviceGroup;
                     }
                 }
 
@@ -1697,11 +1697,11 @@ namespace GuideToolAddin
             try
             {
                 deviceGroups = new DeviceGroups(this.m_objectStore);
-                foreach (DeviceGroup testDevieGroup in deviceGroups)
+                foreach (DeviceGroup testDeviceGroup in deviceGroups)
                 {
-                    if (testDevieGroup.IsEnabled)
+                    if (testDeviceGroup.IsEnabled)
                     {
-                        deviceGroup = testDevieGroup;
+                        deviceGroup = testDeviceGroup;
                         break;
                     }
                 }
@@ -2423,11 +2423,11 @@ namespace GuideToolAddin
             {
                 DeviceGroups deviceGroups = new DeviceGroups (this.m_objectStore);
                 DeviceGroup enabledDeviceGroup = null;
-                foreach (DeviceGroup testDevieGroup in deviceGroups)
+                foreach (DeviceGroup testDeviceGroup in deviceGroups)
                 {
-                    if (testDevieGroup.IsEnabled)
+                    if (testDeviceGroup.IsEnabled)
                     {
-                        enabledDeviceGroup = testDevieGroup;
+                        enabledDeviceGroup = testDeviceGroup;
                     }
                 }
 
